@@ -739,7 +739,7 @@ namespace PellaTix {
             if (string.IsNullOrEmpty(rel)) return null;
             // The trailing separator makes the prefix test exact, so a folder whose name starts
             // with the game folder's name does not pass. The root itself is rejected too.
-            string root = Path.GetFullPath(_s.GameDir).TrimEnd('\\') + "\\";
+            string root = Path.GetFullPath(_s.GameDir.TrimEnd('\\') + "\\");
             string full = Path.GetFullPath(Path.Combine(root, rel.Replace('/', '\\')));
             return full.StartsWith(root, StringComparison.OrdinalIgnoreCase) && full.Length > root.Length ? full : null;
         }

@@ -21,12 +21,15 @@ namespace PellaTix
             // The launcher may sit in a folder the player cannot write to, so the browser's own
             // data goes beside the settings.
             _web.CreationProperties = new CoreWebView2CreationProperties { UserDataFolder = Path.Combine(Settings.Home, "WebView2") };
-            _web.WebMessageReceived += (s, e) => Do(e.TryGetWebMessageAsString());
+            _web.WebMessageReceived += (s, e) => FromPage(e.TryGetWebMessageAsString());
             _web.NavigationCompleted += delegate { Drawn(); };
             Controls.Add(_web);
             _web.BringToFront();
             _web.Source = new Uri(Path.Combine(SelfUpdate.AppDir, "web", "launcher.html"));
         }
+
+        /// The page names the step that was clicked; it runs as the classic button's would.
+        internal void FromPage(string step) { Do(step); }
 
         /// Hands the page every part's text and state, the status line and the progress.
         protected override void Drawn()

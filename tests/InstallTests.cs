@@ -40,6 +40,46 @@ namespace PellaTix.Tests
         }
 
         [Fact]
+        public void PlayStartsTheInstalledGameInItsFolder()
+        {
+            using (var lab = new Lab())
+            {
+                lab.Serve(lab.Game("g1"));
+                var flows = lab.Flows(lab.SignIn());
+                flows.Install(null, None);
+                flows.Play();
+                // The stand-in game runs under Mono, so it is found by its command line.
+                string exe = Path.Combine(flows.S.GameDir, "VelleVel.exe"), pid = null;
+                for (int i = 0; i < 100 && pid == null; i++, Thread.Sleep(100))
+                    pid = Directory.GetDirectories("/proc").Select(Path.GetFileName).FirstOrDefault(p =>
+                    { try { return File.ReadAllText("/proc/" + p + "/cmdline").Contains(exe); } catch (Exception) { return false; } });
+                Assert.NotNull(pid);
+                System.Diagnostics.Process.GetProcessById(int.Parse(pid)).Kill();
+            }
+        }
+
+        [Fact]
+        public void MoveTakesTheGameToTheNewFolderButNotIntoOneInUse()
+        {
+            using (var lab = new Lab())
+            {
+                lab.Serve(lab.Game("g1"));
+                var flows = lab.Flows(lab.SignIn());
+                flows.Install(null, None);
+                string from = Flows.Root(flows.S.InstallDir), busy = Path.Combine(lab.Dir, "busy"), to = Path.Combine(lab.Dir, "moved");
+                Directory.CreateDirectory(Path.Combine(busy, "game"));
+                File.WriteAllText(Path.Combine(busy, "game", "mine.txt"), "the player's");
+                Assert.Throws<IOException>(() => flows.MoveInstalled(from, busy, None));
+                Assert.True(Settings.Load().Installed);
+
+                flows.MoveInstalled(from, to, None);
+                Assert.Equal(to, Settings.Load().InstallDir);
+                Assert.True(Settings.Load().Installed);
+                Assert.False(Directory.Exists(Path.Combine(from, "game")));
+            }
+        }
+
+        [Fact]
         public void UpdateFetchesOnlyThePatchOfWhatChangedAndClearsLeftoversButKeptFolders()
         {
             using (var lab = new Lab())

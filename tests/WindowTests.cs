@@ -52,6 +52,8 @@ namespace PellaTix.Tests
                     Assert.True(Part(form, "play").Enabled);
                     Assert.False(Part(form, "signin-discord").Visible);
                 });
+                using (var link = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Classes\vellevel\shell\open\command"))
+                    Assert.Equal("\"" + typeof(Protocol).Assembly.Location + "\" \"%1\"", link.GetValue(""));
             }
         }
 

@@ -220,7 +220,8 @@ namespace PellaTix
                     break;
                 case "move":
                     using (var pick = new FolderBrowserDialog { Description = L.T("Where should XD Lands go?", "Di mana XD Lands dipasang?") })
-                        if (pick.ShowDialog(this) == DialogResult.OK)
+                        // The folder it is in already is no move at all.
+                        if (pick.ShowDialog(this) == DialogResult.OK && !Flows.Same(Flows.Root(_flows.S.InstallDir), pick.SelectedPath))
                         {
                             string to = pick.SelectedPath;
                             Run(ct => _flows.MoveInstalled(Flows.Root(_flows.S.InstallDir), to, ct), L.T("Moving...", "Memindahkan..."));

@@ -202,12 +202,13 @@ namespace PellaTix
         {
             Control part;
             if (!Parts.TryGetValue(step, out part) || !part.Enabled) return;
+            string browser = L.T("Opening your browser...", "Membuka browser...");
             switch (step)
             {
-                case "signin-discord": Run(ct => _flows.SignIn(ct, "discord"), L.T("Opening your browser...", "Membuka browser...")); break;
-                case "signin-google": Run(ct => _flows.SignIn(ct, "google"), L.T("Opening your browser...", "Membuka browser...")); break;
-                case "link-discord": Run(ct => _flows.Link("discord", ct), L.T("Opening your browser...", "Membuka browser...")); break;
-                case "link-google": Run(ct => _flows.Link("google", ct), L.T("Opening your browser...", "Membuka browser...")); break;
+                case "signin-discord": Run(ct => _flows.SignIn(ct, "discord"), browser); break;
+                case "signin-google": Run(ct => _flows.SignIn(ct, "google"), browser); break;
+                case "link-discord": Run(ct => _flows.Link("discord", ct), browser); break;
+                case "link-google": Run(ct => _flows.Link("google", ct), browser); break;
                 case "signout": _flows.SignOut(); Draw(); break;
                 case "install": Run(ct => _flows.Install(null, ct), L.T("Starting...", "Memulai...")); break;
                 case "install-file":

@@ -72,9 +72,8 @@ namespace PellaTix
             try
             {
                 var d = GetJson("/api/me", key);
-                object name, providers;
-                d.TryGetValue("name", out name);
-                return (name as string, false, d.TryGetValue("providers", out providers) && providers != null
+                object providers;
+                return (Str(d, "name"), false, d.TryGetValue("providers", out providers) && providers != null
                     ? Recipe.List(providers).OfType<string>().ToList() : new List<string>());
             }
             catch (ServerRefused e) when (e.Status == 401 || e.Status == 403) { return (null, true, null); }
@@ -106,23 +105,10 @@ namespace PellaTix
         /// The browser signs in; the server then holds a key for the state until we ask for it.
         public static (string, string) WaitForSignIn(string state, CancellationToken ct, string provider)
         {
-            var until = DateTime.UtcNow.AddMinutes(5);
-            while (DateTime.UtcNow < until)
-            {
-                try
-                {
-                    var d = GetJson("/auth/wait?state=" + state, null);
-                    object key, name;
-                    if (d.TryGetValue("key", out key) && !string.IsNullOrEmpty(key as string))
-                        return ((string)key, d.TryGetValue("name", out name) ? name as string : null);
-                }
-                // A dropped connection is asked again; a refusal is the answer.
-                catch (WebException) { }
-                if (ct.WaitHandle.WaitOne(1500)) ct.ThrowIfCancellationRequested();
-            }
-            throw new TimeoutException(provider == "google"
+            var d = Poll(Url + "/auth/wait?state=" + state, x => Str(x, "key") != null, ct, provider == "google"
                 ? L.T("Google sign-in took too long. Click Sign in to try again.", "Masuk dengan Google terlalu lama. Tekan Masuk untuk mencoba lagi.")
                 : L.T("Discord sign-in took too long. Click Sign in to try again.", "Masuk dengan Discord terlalu lama. Tekan Masuk untuk mencoba lagi."));
+            return (Str(d, "key"), Str(d, "name"));
         }
 
         public static Dictionary<string, object> BeginLink(string key, string provider, string state)
@@ -133,24 +119,31 @@ namespace PellaTix
         /// Asks the address the server gave until it says done; a failed link throws its error.
         public static Dictionary<string, object> WaitForPoll(string poll, CancellationToken ct)
         {
+            object done;
+            var d = Poll(poll, x => x.TryGetValue("done", out done) && done is bool && (bool)done, ct,
+                L.T("Linking took too long. Try again.", "Penautan terlalu lama. Coba lagi."));
+            if (Str(d, "error") != null) throw new InvalidOperationException(Str(d, "error"));
+            return d;
+        }
+
+        /// Asks every moment and a half until the answer is final, for a few minutes at most.
+        static Dictionary<string, object> Poll(string url, Func<Dictionary<string, object>, bool> final, CancellationToken ct, string tooLong)
+        {
             var until = DateTime.UtcNow.AddMinutes(5);
             while (DateTime.UtcNow < until)
             {
-                try
-                {
-                    var d = Get(poll, null);
-                    object done, error;
-                    if (d.TryGetValue("done", out done) && done is bool && (bool)done)
-                    {
-                        if (d.TryGetValue("error", out error) && !string.IsNullOrEmpty(error as string))
-                            throw new InvalidOperationException((string)error);
-                        return d;
-                    }
-                }
+                try { var d = Get(url, null); if (final(d)) return d; }
+                // A dropped connection is asked again; a refusal is the answer.
                 catch (WebException) { }
                 if (ct.WaitHandle.WaitOne(1500)) ct.ThrowIfCancellationRequested();
             }
-            throw new TimeoutException(L.T("Linking took too long. Try again.", "Penautan terlalu lama. Coba lagi."));
+            throw new TimeoutException(tooLong);
+        }
+
+        static string Str(Dictionary<string, object> d, string k)
+        {
+            object v;
+            return d.TryGetValue(k, out v) && !string.IsNullOrEmpty(v as string) ? (string)v : null;
         }
 
         /// Only our own server gets the key: http or https, on the host Url names.
@@ -165,9 +158,8 @@ namespace PellaTix
         {
             try
             {
-                object m;
                 var d = Json.Deserialize<Dictionary<string, object>>(body);
-                return d != null && d.TryGetValue("error", out m) && !string.IsNullOrEmpty(m as string) ? (string)m : null;
+                return d == null ? null : Str(d, "error");
             }
             catch (Exception) { return null; }
         }

@@ -124,15 +124,15 @@ namespace PellaTix
         void Draw()
         {
             var s = _flows.S;
-            bool idle = _busy == null, signedIn = s.Key != null;
+            bool idle = _busy == null, signedIn = s.Key != null, installed = s.Installed;
             var providers = _flows.Providers;
             _account.Text = signedIn
                 ? L.T("Signed in as ", "Masuk sebagai ") + (s.Name ?? "?") + (providers.Count > 0 ? " (" + string.Join(", ", providers.Select(p => p == "google" ? "Google" : "Discord")) + ")" : "")
                 : L.T("Not signed in.", "Belum masuk.");
             int announced = Flows.Int(_flows.Pc, "version");
-            Parts["install"].Text = !s.Installed ? L.T("Install", "Pasang")
+            Parts["install"].Text = !installed ? L.T("Install", "Pasang")
                 : announced > 0 && announced != s.InstalledRecipe ? L.T("Update", "Perbarui") : L.T("Reinstall", "Pasang ulang");
-            _installed.Text = s.Installed
+            _installed.Text = installed
                 ? string.Format(L.T("Version {0}, in {1}", "Versi {0}, di {1}"), s.InstalledRecipe, Flows.Root(s.InstallDir))
                 : L.T("Not installed yet.", "Belum terpasang.");
             Offer("signin-discord", !signedIn, idle);
@@ -142,8 +142,8 @@ namespace PellaTix
             Offer("signout", signedIn, idle);
             Offer("install", true, idle);
             Offer("install-file", true, idle);
-            Offer("move", true, idle && s.Installed);
-            Offer("play", true, idle && s.Installed);
+            Offer("move", true, idle && installed);
+            Offer("play", true, idle && installed);
             Offer("update-launcher", true, idle);
             Offer("language", true, idle);
             Offer("discord", true, true);

@@ -181,7 +181,7 @@ namespace PellaTix
             {
                 // A deflated stream begins with two bytes that are skipped here. DeflateStream
                 // reads raw deflate and would fail on them.
-                if (part.ReadByte() < 0 || part.ReadByte() < 0) throw Bad("patch stream");
+                if (part.ReadByte() < 0 || part.ReadByte() < 0) { part.Dispose(); throw Bad("patch stream"); }
                 part = new DeflateStream(part, CompressionMode.Decompress);
             }
             return new BufferedStream(part, 1 << 16);

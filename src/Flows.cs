@@ -339,20 +339,27 @@ namespace PellaTix
         /// Move the installed game to where the player next asks. No download.
         public void MoveInstalled(string oldRoot, string newRoot, CancellationToken ct)
         {
+            // Every folder is checked, and a cancel taken, before any moves, so a refusal or a
+            // cancel never leaves the install half in a place the settings do not name.
             foreach (var dir in new[] { "game", "pristine" })
             {
                 ct.ThrowIfCancellationRequested();
+                var to = System.IO.Path.Combine(newRoot, dir);
+                if (!System.IO.Directory.Exists(System.IO.Path.Combine(oldRoot, dir))) continue;
+                // A folder that already holds anything is refused so no player files are
+                // overwritten.
+                if (System.IO.Directory.Exists(to) && System.IO.Directory.EnumerateFileSystemEntries(to).Any())
+                    throw new System.IO.IOException(L.T("The folder " + to + " is not empty. Pick another place, or empty it first.",
+                                                "Folder " + to + " sudah berisi. Pilih lokasi lain, atau kosongkan dulu."));
+            }
+            foreach (var dir in new[] { "game", "pristine" })
+            {
                 var from = System.IO.Path.Combine(oldRoot, dir);
                 var to = System.IO.Path.Combine(newRoot, dir);
                 if (!System.IO.Directory.Exists(from)) continue;
 
                 Say(L.T("Moving ", "Memindahkan ") + dir + "...");
                 System.IO.Directory.CreateDirectory(newRoot);
-                // A folder that already holds anything is refused so no player files are
-                // overwritten.
-                if (System.IO.Directory.Exists(to) && System.IO.Directory.EnumerateFileSystemEntries(to).Any())
-                    throw new System.IO.IOException(L.T("The folder " + to + " is not empty. Pick another place, or empty it first.",
-                                                "Folder " + to + " sudah berisi. Pilih lokasi lain, atau kosongkan dulu."));
                 // An empty target is removed because Directory.Move fails when the destination
                 // exists.
                 if (System.IO.Directory.Exists(to)) System.IO.Directory.Delete(to, true);

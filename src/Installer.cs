@@ -113,7 +113,11 @@ namespace PellaTix {
             // Only the compressed member's bytes are fetched, then inflated from offset 0 of the
             // local copy.
             DownloadRanges(r.Url, r.MemberOffset, r.MemberLength, part, cancel);
-            Inflate(r, part, 0, path, cancel);
+            // Bytes that do not unpack to the archive go with their .done list, so the next
+            // Install fetches them again instead of trusting the same pieces; a cancelled run
+            // keeps them to resume.
+            try { Inflate(r, part, 0, path, cancel); }
+            catch (Exception e) when (!(e is OperationCanceledException)) { File.Delete(part); File.Delete(part + ".done"); throw; }
             File.Delete(part);
             // The .done list belongs to the deleted .deflate file, so it is removed with it to
             // keep a later run from trusting stale pieces.

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -63,16 +64,20 @@ namespace PellaTix.Tests
         {
             using (var lab = new Lab())
             {
-                lab.Serve(lab.Game("g1"));
+                // A recipe install has both folders, the game and its pristine files.
+                lab.Serve(lab.Game("changed", "level data, version 2"), 5, recipe: lab.Game("orig"));
                 var flows = lab.Flows(lab.SignIn());
                 flows.Install(null, None);
                 string from = Flows.Root(flows.S.InstallDir), busy = Path.Combine(lab.Dir, "busy"), to = Path.Combine(lab.Dir, "moved");
-                Directory.CreateDirectory(Path.Combine(busy, "game"));
-                File.WriteAllText(Path.Combine(busy, "game", "mine.txt"), "the player's");
+                Directory.CreateDirectory(Path.Combine(busy, "pristine"));
+                File.WriteAllText(Path.Combine(busy, "pristine", "mine.txt"), "the player's");
                 Assert.Throws<IOException>(() => flows.MoveInstalled(from, busy, None));
                 Assert.True(Settings.Load().Installed);
 
-                flows.MoveInstalled(from, to, None);
+                // A cancel once the folders are moving lets the move finish.
+                var cancel = new CancellationTokenSource();
+                flows.Progress += (what, frac) => cancel.Cancel();
+                flows.MoveInstalled(from, to, cancel.Token);
                 Assert.Equal(to, Settings.Load().InstallDir);
                 Assert.True(Settings.Load().Installed);
                 Assert.False(Directory.Exists(Path.Combine(from, "game")));
@@ -138,6 +143,13 @@ namespace PellaTix.Tests
             {
                 var stub = lab.Serve(lab.Game("g1"), container: true);
                 var flows = lab.Flows(lab.SignIn());
+                // Pieces all marked done that do not unpack are fetched again at the next Install.
+                var source = (Dictionary<string, object>)Server.GetJson("/dl/files-1.json", flows.S.Key)["source"];
+                string part = Path.Combine(flows.S.DownloadDir, "game-1.zip.deflate");
+                Directory.CreateDirectory(flows.S.DownloadDir);
+                File.WriteAllBytes(part, new byte[Convert.ToInt32(source["member_length"])]);
+                File.WriteAllText(part + ".done", "0\n");
+                Assert.ThrowsAny<Exception>(() => flows.Install(null, None));
                 flows.Install(null, None);
                 Assert.Contains(stub.Served, n => n.StartsWith("archive/container-"));
 

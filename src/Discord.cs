@@ -208,7 +208,7 @@ namespace PellaTix
                 {
                     p.Connect(500);
                     // _pipe is set before the handshake because Send and Reply read it. The Close
-                    // at 459 clears it again if the handshake fails.
+                    // below clears it again if the handshake fails.
                     _pipe = p;
                     Send(OpHandshake, new Dictionary<string, object>
                     {
@@ -518,7 +518,7 @@ namespace PellaTix
         private DateTime _gameStart;
         private PresenceInfo _info;
         private readonly AutoResetEvent _wake = new AutoResetEvent(false);
-        private readonly PresenceLoop _loop = new PresenceLoop("YOUR_DISCORD_APP_ID");
+        private readonly PresenceLoop _loop = new PresenceLoop(DiscordConfig.DefaultAppId);
         private DateTime _asked = DateTime.MinValue;
         private DateTime _noPresenceRouteUntil = DateTime.MinValue;
 

@@ -49,64 +49,64 @@ namespace PellaTix
                     if (Varint(patch) != 3) throw Bad("patch streams");
                     var codec = new int[3];
                     var raw = new long[3];
-                    var at = new long[3];
+                    var stored = new long[3];
                     for (int i = 0; i < 3; i++)
                     {
                         codec[i] = (int)Varint(patch);
                         raw[i] = Varint(patch);
-                        at[i] = Varint(patch);
+                        stored[i] = Varint(patch);
                         if (codec[i] < 0 || codec[i] > 1) throw Bad("patch codec");
                     }
                     long streamsAt = patch.Position;
                     // The three streams must fill the rest of the patch exactly, so a short or
                     // padded patch is refused before any output file is created.
-                    if (streamsAt + at[0] + at[1] + at[2] != patch.Length) throw Bad("patch length");
+                    if (streamsAt + stored[0] + stored[1] + stored[2] != patch.Length) throw Bad("patch length");
                     // Each stream opens its own handle on the patch, so the three can be read side
                     // by side without moving one another's position.
-                    using (var control = Open(patchPath, streamsAt, at[0], codec[0], raw[0]))
-                    using (var diff = Open(patchPath, streamsAt + at[0], at[1], codec[1], raw[1]))
-                    using (var extra = Open(patchPath, streamsAt + at[0] + at[1], at[2], codec[2], raw[2]))
+                    using (var control = Open(patchPath, streamsAt, stored[0], codec[0], raw[0]))
+                    using (var diff = Open(patchPath, streamsAt + stored[0], stored[1], codec[1], raw[1]))
+                    using (var extra = Open(patchPath, streamsAt + stored[0] + stored[1], stored[2], codec[2], raw[2]))
                     using (var sha = SHA256.Create())
                     using (var outFile = new FileStream(outPath, FileMode.Create, FileAccess.Write,
                                                         FileShare.None, 1 << 20))
                     {
-                        var noise = new byte[1 << 16];
-                        var carry = new byte[1 << 16];
+                        var chunk = new byte[1 << 16];
+                        var diffChunk = new byte[1 << 16];
                         long written = 0, place = 0;
                         long reported = 0;
                         while (written < outLength)
                         {
-                            long now = Varint(control);
-                            long theirs = Varint(control);
+                            long fromOld = Varint(control);
+                            long fromPatch = Varint(control);
                             long moved = Zigzag(control);
                             // A control triple may not write past the declared new length. This
                             // keeps the loop bounded even when the control stream lies.
-                            if (now < 0 || theirs < 0 || written + now + theirs > outLength)
+                            if (fromOld < 0 || fromPatch < 0 || written + fromOld + fromPatch > outLength)
                                 throw Bad("patch control");
-                            while (now > 0)
+                            while (fromOld > 0)
                             {
-                                int n = (int)Math.Min(now, noise.Length);
-                                ReadFully(diff, carry, n);
-                                // The old bytes are read into noise and the diff into carry, and
-                                // they are summed in place. So noise holds the output bytes once
-                                // line 85 is done.
-                                ReadOld(old, place, noise, n);
+                                int n = (int)Math.Min(fromOld, chunk.Length);
+                                ReadFully(diff, diffChunk, n);
+                                // The old bytes are read into chunk and the diff into diffChunk, and
+                                // they are summed in place. So chunk holds the output bytes once
+                                // the sum is done.
+                                ReadOld(old, place, chunk, n);
                                 // Byte addition wraps modulo 256. For example an old 0xF0 plus a
                                 // diff 0x20 gives 0x10.
-                                for (int i = 0; i < n; i++) noise[i] += carry[i];
-                                outFile.Write(noise, 0, n);
-                                sha.TransformBlock(noise, 0, n, null, 0);
+                                for (int i = 0; i < n; i++) chunk[i] += diffChunk[i];
+                                outFile.Write(chunk, 0, n);
+                                sha.TransformBlock(chunk, 0, n, null, 0);
                                 place += n;
-                                now -= n;
+                                fromOld -= n;
                                 written += n;
                             }
-                            while (theirs > 0)
+                            while (fromPatch > 0)
                             {
-                                int n = (int)Math.Min(theirs, noise.Length);
-                                ReadFully(extra, noise, n);
-                                outFile.Write(noise, 0, n);
-                                sha.TransformBlock(noise, 0, n, null, 0);
-                                theirs -= n;
+                                int n = (int)Math.Min(fromPatch, chunk.Length);
+                                ReadFully(extra, chunk, n);
+                                outFile.Write(chunk, 0, n);
+                                sha.TransformBlock(chunk, 0, n, null, 0);
+                                fromPatch -= n;
                                 written += n;
                             }
                             // The signed move is applied after both copies. A negative value steps

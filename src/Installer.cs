@@ -317,7 +317,7 @@ namespace PellaTix {
 
         private IEnumerable<string> Touched(Recipe r)
         {
-            return r.Patches.Select(p => p.Item1);
+            return r.Patches.Select(p => p.Path);
         }
 
         public void Unpack(Recipe r, string zip, CancellationToken cancel)
@@ -392,22 +392,22 @@ namespace PellaTix {
 
         public void WriteKey(Recipe r, string key)
         {
-            Build(r, r.Patches.First(p => p.Item1 == r.ClustersFile), key);
+            Build(r, r.Patches.First(p => p.Path == r.ClustersFile), key);
         }
 
         // A pristine file patched byte for byte, checked before and after, with the server list written in
-        private void Build(Recipe r, (string, string, string, List<(long, byte[])>) p, string key)
+        private void Build(Recipe r, (string Path, string Before, string After, List<(long Offset, byte[] Bytes)> Edits) p, string key)
         {
-            byte[] data = File.ReadAllBytes(Path.Combine(_s.PristineDir, p.Item1.Replace('/', '\\')));
+            byte[] data = File.ReadAllBytes(Path.Combine(_s.PristineDir, p.Path.Replace('/', '\\')));
             // Patching is byte for byte at fixed offsets, so the source must match the expected
             // hash exactly, and the result is checked again after the edits.
-            if (Sha256(data) != p.Item2)
-                throw new InvalidDataException(p.Item1 + L.T(" is not a known version. Click Reinstall.", " bukan versi yang dikenal. Tekan Pasang ulang."));
-            foreach ((long, byte[]) edit in p.Item4)
-                Buffer.BlockCopy(edit.Item2, 0, data, (int)edit.Item1, edit.Item2.Length);
-            if (Sha256(data) != p.Item3)
-                throw new InvalidDataException(L.T("The patched " + Path.GetFileName(p.Item1) + " does not match.", "Hasil patch " + Path.GetFileName(p.Item1) + " tidak sesuai."));
-            if (p.Item1 == r.ClustersFile)
+            if (Sha256(data) != p.Before)
+                throw new InvalidDataException(p.Path + L.T(" is not a known version. Click Reinstall.", " bukan versi yang dikenal. Tekan Pasang ulang."));
+            foreach ((long Offset, byte[] Bytes) edit in p.Edits)
+                Buffer.BlockCopy(edit.Bytes, 0, data, (int)edit.Offset, edit.Bytes.Length);
+            if (Sha256(data) != p.After)
+                throw new InvalidDataException(L.T("The patched " + Path.GetFileName(p.Path) + " does not match.", "Hasil patch " + Path.GetFileName(p.Path) + " tidak sesuai."));
+            if (p.Path == r.ClustersFile)
             {
                 byte[] list = Encoding.UTF8.GetBytes(r.ClustersTemplate.Replace("{KEY}", key).Replace("{VERSION}", r.Version.ToString()));
                 // The server list must fit in its fixed slot in the file; shorter text is padded
@@ -418,7 +418,7 @@ namespace PellaTix {
                 Buffer.BlockCopy(list, 0, padded, 0, list.Length);
                 Buffer.BlockCopy(padded, 0, data, (int)r.ClustersOffset, padded.Length);
             }
-            File.WriteAllBytes(Path.Combine(_s.GameDir, p.Item1.Replace('/', '\\')), data);
+            File.WriteAllBytes(Path.Combine(_s.GameDir, p.Path.Replace('/', '\\')), data);
         }
 
         private const int FileConnections = 6;
@@ -441,16 +441,16 @@ namespace PellaTix {
                         using (FileStream outp = new FileStream(raw, FileMode.Create, FileAccess.Write))
                         {
                             byte[] buf = new byte[65536];
-                            long got2yet = 0;
+                            long fetched = 0;
                             int n;
                             while ((n = inp.Read(buf, 0, buf.Length)) > 0)
                             {
                                 cancel.ThrowIfCancellationRequested();
                                 // A blob that sends more than its listed size fails at once
                                 // instead of filling the disk.
-                                if (got2yet + n > f.Use.GetSize) throw new WebException("more bytes than listed");
+                                if (fetched + n > f.Use.GetSize) throw new WebException("more bytes than listed");
                                 outp.Write(buf, 0, n);
-                                got2yet += n;
+                                fetched += n;
                                 counted += n;
                                 got(n);
                             }
@@ -580,18 +580,18 @@ namespace PellaTix {
                 try { resp = (HttpWebResponse)req.GetResponse(); }
                 catch (WebException ex) when (ex.Response is HttpWebResponse w)
                 {
-                    int code0 = (int)w.StatusCode;
-                    string s0 = "";
-                    try { using (var r = new System.IO.StreamReader(w.GetResponseStream())) s0 = r.ReadToEnd(); }
+                    int status = (int)w.StatusCode;
+                    string body = "";
+                    try { using (var r = new StreamReader(w.GetResponseStream())) body = r.ReadToEnd(); }
                     catch (Exception) { }
                     w.Dispose();
                     // 401 and 403 mean the key was refused, and 404 means the file is missing, so
                     // neither is retried by the callers.
-                    if (code0 == 401 || code0 == 403)
-                        throw new ServerRefused(code0, Server.Message(s0) ?? L.T("Sign in again.", "Masuk lagi."), 0);
-                    if (code0 == 404)
+                    if (status == 401 || status == 403)
+                        throw new ServerRefused(status, Server.Message(body) ?? L.T("Sign in again.", "Masuk lagi."), 0);
+                    if (status == 404)
                         throw new InvalidDataException(L.T("A game file is not on the server yet (" + rel + "). Try again later.", "File game belum ada di server (" + rel + "). Coba lagi nanti."));
-                    throw new WebException("HTTP " + code0);
+                    throw new WebException("HTTP " + status);
                 }
 
                 int code = (int)resp.StatusCode;
@@ -611,7 +611,7 @@ namespace PellaTix {
         private static bool Settle(GameBuild.BuildFile f, string part, string staged)
         {
             string tmp = staged + ".tmp";
-            long won = 0;
+            long unpacked = 0;
             string sha;
             using (SHA256 h = SHA256.Create())
             {
@@ -625,20 +625,20 @@ namespace PellaTix {
                         int n;
                         while ((n = src.Read(buf, 0, buf.Length)) > 0)
                         {
-                            won += n;
-                            // Output longer than the listed size stops early; won then differs
+                            unpacked += n;
+                            // Output longer than the listed size stops early; unpacked then differs
                             // from f.Size and the file is rejected.
-                            if (won > f.Size) break;
+                            if (unpacked > f.Size) break;
                             outp.Write(buf, 0, n);
                             h.TransformBlock(buf, 0, n, null, 0);
                         }
                     }
-                    catch (InvalidDataException) { won = -1; }
+                    catch (InvalidDataException) { unpacked = -1; }
                 }
                 h.TransformFinalBlock(new byte[0], 0, 0);
                 sha = Hex(h.Hash);
             }
-            if (won != f.Size || sha != f.Sha)
+            if (unpacked != f.Size || sha != f.Sha)
             {
                 File.Delete(tmp);
                 return false;
@@ -687,11 +687,11 @@ namespace PellaTix {
             while (threads.Any(t => t.IsAlive))
             {
                 Thread.Sleep(250);
-                long h = Interlocked.Read(ref have), left = Interlocked.Read(ref length);
+                long h = Interlocked.Read(ref have), total = Interlocked.Read(ref length);
                 double mb = (h - counted) / 1048576.0 / Math.Max(0.5, clock.Elapsed.TotalSeconds);
                 // The fraction is capped at 1 because a restarted file can count more bytes than
                 // the total.
-                Report(string.Format(L.Culture, L.T("Downloading XD Lands: {0:0.0} / {1:0.0} MB ({2:0.0} MB/s)", "Mengunduh XD Lands: {0:0.0} / {1:0.0} MB ({2:0.0} MB/s)"), h / 1048576.0, left / 1048576.0, mb), Math.Min(1, (double)h / left));
+                Report(string.Format(L.Culture, L.T("Downloading XD Lands: {0:0.0} / {1:0.0} MB ({2:0.0} MB/s)", "Mengunduh XD Lands: {0:0.0} / {1:0.0} MB ({2:0.0} MB/s)"), h / 1048576.0, total / 1048576.0, mb), Math.Min(1, (double)h / total));
             }
 
             cancel.ThrowIfCancellationRequested();
@@ -947,7 +947,7 @@ namespace PellaTix {
                 {
                     // After the first match, the rest are only disposed and not queried.
                     string img = found == null ? ImagePath(p) : null;
-                if (img != null && img.StartsWith(root, StringComparison.OrdinalIgnoreCase)) found = p;
+                    if (img != null && img.StartsWith(root, StringComparison.OrdinalIgnoreCase)) found = p;
                     else p.Dispose();
                 }
             }

@@ -38,7 +38,7 @@ namespace PellaTix
         public string ClustersFile, ClustersTemplate;
         public long ClustersOffset;
         public int ClustersLength;
-        public List<(string, string, string, List<(long, byte[])>)> Patches = new List<(string, string, string, List<(long, byte[])>)>();
+        public List<(string Path, string Before, string After, List<(long Offset, byte[] Bytes)> Edits)> Patches = new List<(string, string, string, List<(long, byte[])>)>();
         public Dictionary<string, byte[]> Files = new Dictionary<string, byte[]>();
         public List<string> Delete = new List<string>();
         // Archive folders that land elsewhere in the game folder, longest first.

@@ -62,7 +62,7 @@ namespace PellaTix
             object keep;
             // A missing or null keep list leaves Keep empty rather than failing.
             if (entry.TryGetValue("keep", out keep) && keep != null)
-                b.Keep = ((System.Collections.IEnumerable)Recipe.List(keep)).Cast<string>().ToList();
+                b.Keep = Recipe.List(keep).Cast<string>().ToList();
             var cl = (Dictionary<string, object>)entry["clusters"];
             b.ClustersFile = (string)cl["file"]; b.ClustersTemplate = (string)cl["template"];
             foreach (Dictionary<string, object> f in Recipe.List(j["files"]))
@@ -77,7 +77,7 @@ namespace PellaTix
                 x.Gzip = f.TryGetValue("gzip", out gzip) && gzip is bool && (bool)gzip;
                 object ds;
                 if (f.TryGetValue("deltas", out ds) && ds is System.Collections.IEnumerable)
-                    foreach (var dd in ((System.Collections.IEnumerable)Recipe.List(ds)).OfType<Dictionary<string, object>>())
+                    foreach (var dd in Recipe.List(ds).OfType<Dictionary<string, object>>())
                         try
                         {
                             x.Deltas.Add(new Delta { FromSha = ((string)dd["from_sha256"]).ToLowerInvariant(),

@@ -26,7 +26,7 @@ namespace PellaTix
             // Passing "--classic" forces the classic form, even when WebView2 is usable.
             Application.Run(
                 Array.IndexOf(args ?? new string[0], "--classic") < 0 && WebReady() ? NewWebForm(args)
-                    : (Form)new MainForm(args));
+                    : new MainForm(args));
         }
 
         // The web form needs the WebView2 loader under runtimes/win-<arch>/native,

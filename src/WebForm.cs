@@ -40,7 +40,7 @@ namespace PellaTix
                 { "text", p.Value.Text },
                 { "shown", p.Value.Visible },
                 { "enabled", p.Value.Enabled },
-                { "checked", p.Value is CheckBox && ((CheckBox)p.Value).Checked },
+                { "checked", p.Value is CheckBox box && box.Checked },
             });
             _web.CoreWebView2.PostWebMessageAsJson(Json.Serialize(new Dictionary<string, object>
             {

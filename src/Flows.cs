@@ -92,8 +92,7 @@ namespace PellaTix
             if (S.Key == null) return;
 
             // Answer from the server, never from memory — this is how a key that has gone is noticed
-            string name; bool gone; List<string> providers;
-            (name, gone, providers) = Server.Me(S.Key);
+            var (name, gone, providers) = Server.Me(S.Key);
             // A key the server reports gone is dropped and saved at once, so the next start asks
             // the player to sign in again.
             if (gone)
@@ -112,15 +111,14 @@ namespace PellaTix
         void RefreshProviders(string fallback)
         {
             if (S.Key == null) { Providers = new List<string>(); return; }
-            bool gone; List<string> providers;
-            (_, gone, providers) = Server.Me(S.Key);
+            var (_, gone, providers) = Server.Me(S.Key);
             if (providers != null) { Providers = providers; return; }
             // The fallback is added only while the key still stands, and a new list is built
             // rather than adding to the shared one.
             if (!gone && fallback != null && !Providers.Contains(fallback)) Providers = new List<string>(Providers) { fallback };
         }
 
-        static string Named(string provider) => provider == "google" ? "Google" : "Discord";
+        internal static string Named(string provider) => provider == "google" ? "Google" : "Discord";
 
         // ---------- 1) Sign in ----------
 
@@ -156,8 +154,7 @@ namespace PellaTix
                 Server.Url + "/auth/" + provider + "?state=" + state + "&lang=" + L.Code
                 + (provider == "google" ? "&device=" + Server.DeviceId : "")) { UseShellExecute = true });
 
-            string key, name;
-            (key, name) = Server.WaitForSignIn(state, ct, provider);
+            var (key, name) = Server.WaitForSignIn(state, ct, provider);
 
             // The character is cleared because it may belong to the previous account.
             S.Key = key; S.Name = name; S.Character = null; S.Save();
@@ -190,8 +187,7 @@ namespace PellaTix
             object v;
             var url = start.TryGetValue("url", out v) ? v as string : null;
             var poll = start.TryGetValue("poll", out v) ? v as string : null;
-            object o2;
-            var accepted = start.TryGetValue("ok", out o2) && o2 is bool ? (bool)o2 : false;
+            var accepted = start.TryGetValue("ok", out v) && v is bool && (bool)v;
             // The browser is opened only when the server accepted the link and both addresses pass
             // Server.Ours.
             if (!accepted || !Server.Ours(url) || !Server.Ours(poll))
@@ -204,8 +200,7 @@ namespace PellaTix
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true });
 
             var done = Server.WaitForPoll(poll, ct);
-            string fresh;
-            fresh = done.TryGetValue("key", out v) ? v as string : null;
+            string fresh = done.TryGetValue("key", out v) ? v as string : null;
             if (done.TryGetValue("name", out v) && !string.IsNullOrEmpty(v as string)) S.Name = (string)v;
             // Only replace the stored key when it changed.
             if (!string.IsNullOrEmpty(fresh) && fresh != key) { S.Key = fresh; UseKey(fresh); }
@@ -290,7 +285,6 @@ namespace PellaTix
             // Unpack a brand-new copy only when there is none yet (or a game was supplied).
             // A copy already here is checked and fixed rather than thrown away.
             bool downloaded = false;
-            List<GameBuild.BuildFile> stage;
             if (givenZip != null || !Installer.HasStreaming(build))
             {
                 var zip = Installer.EnsureSource(build.Source, givenZip, ct);
@@ -302,7 +296,7 @@ namespace PellaTix
             }
 
             // Fetch new and replacement files before the live game is touched.
-            stage = Installer.Prepare(build, key, ct);
+            var stage = Installer.Prepare(build, key, ct);
             Say(L.T("Closing XD Lands if it is still open...", "Menutup game XD Lands yang masih terbuka..."));
             Installer.CloseGame();
             try { Installer.Finish(build, stage, key); }

@@ -127,7 +127,7 @@ namespace PellaTix
             bool idle = _busy == null, signedIn = s.Key != null, installed = s.Installed;
             var providers = _flows.Providers;
             _account.Text = signedIn
-                ? L.T("Signed in as ", "Masuk sebagai ") + (s.Name ?? "?") + (providers.Count > 0 ? " (" + string.Join(", ", providers.Select(p => p == "google" ? "Google" : "Discord")) + ")" : "")
+                ? L.T("Signed in as ", "Masuk sebagai ") + (s.Name ?? "?") + (providers.Count > 0 ? " (" + string.Join(", ", providers.Select(Flows.Named)) + ")" : "")
                 : L.T("Not signed in.", "Belum masuk.");
             int announced = Flows.Int(_flows.Pc, "version");
             Parts["install"].Text = !installed ? L.T("Install", "Pasang")
